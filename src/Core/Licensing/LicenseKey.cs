@@ -3,6 +3,9 @@
  */
 using System.Runtime.CompilerServices;
 
+[assembly: InternalsVisibleTo("SmeErp.Updater")]
+[assembly: InternalsVisibleTo("SmeErp.Tests")]
+
 namespace SmeErp.Core.Licensing;
 
 internal static class LicenseKey
