@@ -1,6 +1,6 @@
 /*
  * Swaps in the staged folder by two renames, runs the startup check, and on failure renames the
- * folders back and rethrows.
+ * folders back and rethrows, keeping the startup error if moving back fails too.
  */
 namespace SmeErp.Updater;
 
@@ -18,11 +18,16 @@ internal static class UpdateFiles
             replaced = true;
             verifyStartup();
         }
-        catch
+        catch (Exception error)
         {
-            // If stop throws, the backup is left where it is.
-            if (replaced) { stop(); Directory.Move(target, failed); }
-            Directory.Move(backup, target);
+            // If stop or a move back throws, the backup is left where it is, and that error is
+            // thrown together with the startup error.
+            try
+            {
+                if (replaced) { stop(); Directory.Move(target, failed); }
+                Directory.Move(backup, target);
+            }
+            catch (Exception restore) { throw new AggregateException(error, restore); }
             throw;
         }
     }

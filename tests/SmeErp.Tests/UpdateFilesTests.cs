@@ -39,5 +39,12 @@ public sealed class UpdateFilesTests : IDisposable
         Assert.Equal("old", File.ReadAllText(At("app/SmeErp.exe")));
         Assert.Equal("new", File.ReadAllText(At("failed/SmeErp.exe")));
         Assert.False(Directory.Exists(At("backup")));
+
+        // When stopping fails too, the startup error is kept beside the stop error.
+        Directory.CreateDirectory(At("next")); File.WriteAllText(At("next/SmeErp.exe"), "new");
+        var both = Assert.Throws<AggregateException>(() => UpdateFiles.Activate(At("app"), At("next"), At("backup"), At("failed2"),
+            () => throw new IOException("did not start"), () => throw new IOException("still running")));
+        Assert.Equal(new[] { "did not start", "still running" }, both.InnerExceptions.Select(e => e.Message));
+        Assert.Equal("old", File.ReadAllText(At("backup/SmeErp.exe")));
     }
 }
