@@ -348,9 +348,11 @@ public static class Program
         var code = 0;
         var win = BuildWindow();
         // Work runs on the thread pool so the window stays responsive. The final status stays
-        // visible 600 ms after success or 2.5 s after failure, and closing the window ends
-        // app.Run.
-        win.Loaded += async (_, _) => { code = await Task.Run(work); await Task.Delay(code == 0 ? 600 : 2500); win.Close(); };
+        // visible 600 ms after success or 2.5 s after failure. Until then the window refuses to
+        // close, so the update is not cut off; closing it ends app.Run.
+        var done = false;
+        win.Closing += (_, e) => e.Cancel = !done;
+        win.Loaded += async (_, _) => { code = await Task.Run(work); await Task.Delay(code == 0 ? 600 : 2500); done = true; win.Close(); };
         app.Run(win);
         return code;
     }
