@@ -186,9 +186,12 @@ public static class Program
                 if (Directory.Exists(backupPath)) throw new IOException("原版本已完整保存在 " + backupPath + "，请检查文件占用后恢复。");
                 // DateTime.MinValue matches any start time, so the original app is restarted only
                 // when no copy from that path is running.
-                var running = restart is not null && File.Exists(restart) ? Running(restart, DateTime.MinValue).ToList() : null;
-                running?.ForEach(p => p.Dispose());
-                if (running is { Count: 0 }) StartApp(restart!);
+                if (restart is not null && File.Exists(restart))
+                {
+                    var running = Running(restart, DateTime.MinValue).ToList();
+                    running.ForEach(p => p.Dispose());
+                    if (running.Count == 0) StartApp(restart);
+                }
                 Status("已恢复原版本。失败原因已记录到 " + _log, 1);
             }
             catch (Exception post) { Log("回退失败：" + post); Status("回退失败，请从 " + backupPath + " 手工恢复程序目录。", 1); }
