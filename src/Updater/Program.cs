@@ -334,7 +334,7 @@ public static class Program
         panel.Children.Add(new TextBlock { Text = "正在升级货账达", FontSize = 17, FontWeight = FontWeights.SemiBold });
         panel.Children.Add(_status);
         panel.Children.Add(_bar);
-        panel.Children.Add(new TextBlock { Text = "升级期间请勿关闭电脑。账套数据不会被修改，失败时自动恢复原版本。", FontSize = 12, Foreground = Brushes.Gray, Margin = new Thickness(0, 14, 0, 0), TextWrapping = System.Windows.TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = "升级期间请勿关闭电脑。账套数据不会被修改，失败时自动恢复原版本。", FontSize = 12, Foreground = Brushes.Gray, Margin = new Thickness(0, 14, 0, 0), TextWrapping = TextWrapping.Wrap });
         return new Window
         {
             Title = "货账达更新",

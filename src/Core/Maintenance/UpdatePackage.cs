@@ -63,7 +63,7 @@ internal static class UpdatePackage
         }
         try
         {
-            var signed = System.Text.Json.JsonSerializer.Deserialize<SignedManifest>(buffer.ToArray())
+            var signed = JsonSerializer.Deserialize<SignedManifest>(buffer.ToArray())
                 ?? throw new InvalidDataException("缺少发布者签名。");
             var manifest = Convert.FromBase64String(signed.Manifest);
             var signature = Convert.FromBase64String(signed.Signature);
@@ -74,7 +74,7 @@ internal static class UpdatePackage
             var signedBytes = System.Text.Encoding.UTF8.GetBytes(Domain).Concat(manifest).ToArray();
             if (!key.VerifyData(signedBytes, signature, HashAlgorithmName.SHA256))
                 throw new InvalidDataException("发布者签名校验失败。");
-            var release = System.Text.Json.JsonSerializer.Deserialize<ReleaseInfo>(manifest) ?? throw new InvalidDataException("升级清单为空。");
+            var release = JsonSerializer.Deserialize<ReleaseInfo>(manifest) ?? throw new InvalidDataException("升级清单为空。");
             // Sha256 must be exactly 64 hex characters, two per byte of a SHA-256 digest.
             if (!Version.TryParse(release.Version, out _) || release.Size <= 0 || release.Sha256.Length != 64 || !release.Sha256.All(Uri.IsHexDigit))
                 throw new InvalidDataException("升级清单的版本、大小或摘要无效。");
