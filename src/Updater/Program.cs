@@ -245,7 +245,7 @@ public static class Program
     private static void WaitReady(string path, string token, DateTime after)
     {
         var clock = Stopwatch.StartNew();
-        var observedAfterExit = false;
+        var seenRunning = false;
         while (clock.Elapsed < TimeSpan.FromSeconds(90))
         {
             bool running = false;
@@ -261,8 +261,8 @@ public static class Program
             }
             // A process seen on one poll and gone on a later one fails at once; one never seen
             // leaves the loop waiting until the timeout.
-            if (observedAfterExit && !running) throw new IOException("新版本在完成初始化前退出。");
-            observedAfterExit |= running;
+            if (seenRunning && !running) throw new IOException("新版本在完成初始化前退出。");
+            seenRunning |= running;
             Thread.Sleep(250);
         }
         throw new IOException("未收到新版本的启动就绪确认。");
