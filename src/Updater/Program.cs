@@ -160,9 +160,9 @@ public static class Program
             if (candidateVersion is null || Version.Parse(info.Version) != Version.Parse(candidateVersion.ToString(3))) throw new InvalidDataException("程序文件版本与签名清单不一致。");
             // Uninstaller files named like unins000.exe, .dat or .msg are carried into the new
             // folder; unins.exe or unins0001.exe are not.
-            foreach (var installer in Directory.EnumerateFiles(target, "unins*"))
-                if (System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(installer), @"^unins\d{3}\.(exe|dat|msg)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
-                    File.Copy(installer, Path.Combine(staging, Path.GetFileName(installer)));
+            foreach (var uninstaller in Directory.EnumerateFiles(target, "unins*"))
+                if (System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(uninstaller), @"^unins\d{3}\.(exe|dat|msg)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                    File.Copy(uninstaller, Path.Combine(staging, Path.GetFileName(uninstaller)));
             // The probe holds this run's token and is deleted from the install folder only after
             // the ready signal arrives.
             File.WriteAllText(Path.Combine(staging, ".update-probe"), token);
